@@ -103,7 +103,7 @@ public class ElevatorTests
         Assert.Equal(0, Smokes(elevator));
         Steps(1);
         Assert.Equal(4, Smokes(elevator));
-        Steps(450);
+        Steps(440);
         Assert.Equal(("off", 9.3f), (State(elevator), script.CurrentHeight));
         Assert.False(sound.IsPlaying());
         Press(elevator, Down);
@@ -125,7 +125,9 @@ public class ElevatorTests
         Press(Placed, Down);
         Steps(5);
         Press(Placed, Stop);
+        Steps(1);
         Assert.Equal(start + 0.11f, player.position.y, 3);
+        Assert.False(Placed.GetComponentInChildren<ZSFX>().IsPlaying());
     }
 
     [Fact]
@@ -136,12 +138,12 @@ public class ElevatorTests
         Steps(50);
         ZNetView.m_initZDO = Script(first).znet.GetZDO();
         var second = PlaceApart();
-        Steps(10);
-        Assert.Equal(0.2f, Script(second).CurrentHeight, 3);
+        Steps(30);
+        Assert.Equal(0.6f, Script(second).CurrentHeight, 3);
         Assert.Equal(0, Smokes(second));
         Press(first, Stop);
-        Assert.Equal(1.2f, Script(second).CurrentHeight, 3);
-        Assert.Equal(1.2f, Script(second).znet.GetZDO().GetFloat("ElevatorFloat", 0f), 3);
+        Assert.Equal(1.6f, Script(second).CurrentHeight, 3);
+        Assert.Equal(1.6f, Script(second).znet.GetZDO().GetFloat("ElevatorFloat", 0f), 3);
         Press(second, Down);
         Assert.Equal(("down", true, false), (State(first), Script(second).znet.IsOwner(), Script(first).znet.IsOwner()));
         Press(second, Stop);
