@@ -1,8 +1,6 @@
 // The game's part: loads the plug-in and the world, places an elevator on the player's spot, then for each argument
 // presses the button of that name (Up, Down, Stop) or runs that many fixed steps.
 using System;
-using System.Reflection;
-using BepInEx;
 using UnityEngine;
 
 public static class Game
@@ -12,8 +10,6 @@ public static class Game
     // The plug-in awake as BepInEx wakes it, the content loaded, the player on the spot and an elevator placed there.
     public static GameObject World()
     {
-        var plugin = typeof(ElevatorKG.ElevatorKG).GetCustomAttribute<BepInPlugin>();
-        Console.WriteLine($"Loading [{plugin.Name} {plugin.Version}]");
         new GameObject("BepInEx_Manager").AddComponent<ElevatorKG.ElevatorKG>();
         Localization.instance.m_translations["KEY_Use"] = "E";
         var table = new GameObject("piece_artisan_table").AddComponent<Piece>();

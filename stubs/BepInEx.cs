@@ -7,13 +7,9 @@ namespace BepInEx;
 [AttributeUsage(AttributeTargets.Class)]
 public class BepInPlugin : Attribute
 {
-    public string Name { get; }
-    public string Version { get; }
-
+    // The loader reads the plug-in's GUID, name and version from the attribute's data.
     public BepInPlugin(string GUID, string Name, string Version)
     {
-        this.Name = Name;
-        this.Version = Version;
     }
 }
 

@@ -22,8 +22,10 @@ public class ElevatorTests
         for (var i = 0; i < count; i++) MonoBehaviour.FixedStep();
     }
 
-    static int Smokes(GameObject elevator) => Resources.FindObjectsOfTypeAll(typeof(TimedDestruction)).Cast<TimedDestruction>()
-        .Count(smoke => smoke.m_timeout == 2f && smoke.transform.position.x == elevator.transform.position.x);
+    // The effects at the elevator's wheels, named with the timeout of their TimedDestruction.
+    static string[] Effects(GameObject elevator) => Resources.FindObjectsOfTypeAll(typeof(GameObject)).Cast<GameObject>()
+        .Where(o => o.name.StartsWith("vfx_") && o.transform.position.x == elevator.transform.position.x)
+        .Select(o => o.name + o.GetComponent<TimedDestruction>()?.m_timeout).ToArray();
 
     // The direction each wheel (first, first2, second, second2) turns in over the steps.
     static int[] Turns(GameObject elevator, int steps)
@@ -100,9 +102,10 @@ public class ElevatorTests
         Assert.Equal(0.288f, script.Line2.GetPosition(0).y, 3);
         Assert.True(sound.IsPlaying());
         Steps(19);
-        Assert.Equal(0, Smokes(elevator));
+        Assert.Empty(Effects(elevator));
         Steps(1);
-        Assert.Equal(4, Smokes(elevator));
+        Assert.Equal(8, Effects(elevator).Length);
+        Assert.Equal(new[] { "vfx_HitSparks(Clone)", "vfx_Smoked(Clone)2" }, Effects(elevator).Distinct());
         Steps(440);
         Assert.Equal(("off", 9.3f), (State(elevator), script.CurrentHeight));
         Assert.False(sound.IsPlaying());
@@ -140,7 +143,7 @@ public class ElevatorTests
         var second = PlaceApart();
         Steps(30);
         Assert.Equal(0.6f, Script(second).CurrentHeight, 3);
-        Assert.Equal(0, Smokes(second));
+        Assert.Empty(Effects(second));
         Press(first, Stop);
         Assert.Equal(1.6f, Script(second).CurrentHeight, 3);
         Assert.Equal(1.6f, Script(second).znet.GetZDO().GetFloat("ElevatorFloat", 0f), 3);
