@@ -14,7 +14,7 @@ public class ElevatorKG : BaseUnityPlugin
 {
     private static Dictionary<String, CraftingStation> stations = null;
     private static PieceTable hammer = null;
-    static Harmony harm = new Harmony("Kgelv");
+    static Harmony harmony = new Harmony("Kgelv");
     public static GameObject Elevator = null;
 
     public static AssetBundle GetAssetBundle(string filename) {
@@ -27,9 +27,9 @@ public class ElevatorKG : BaseUnityPlugin
     private static void InitCraftingStations() {
         if (stations == null) {
             stations = new Dictionary<String, CraftingStation>();
-            foreach (GameObject It in hammer.m_pieces)
+            foreach (GameObject prefab in hammer.m_pieces)
             {
-                Piece component = It.GetComponent<Piece>();
+                Piece component = prefab.GetComponent<Piece>();
                 if (component.m_craftingStation != null && !stations.ContainsKey(component.m_craftingStation.name))
                 {
                     stations.Add(component.m_craftingStation.name, component.m_craftingStation);
@@ -128,8 +128,8 @@ public class ElevatorKG : BaseUnityPlugin
             else {
                 CurrentHeight -= 0.015f;
             }
-            var thing = Platform.Find("collider");
-            var col = thing.GetComponent<BoxCollider>();
+            var collider = Platform.Find("collider");
+            var col = collider.GetComponent<BoxCollider>();
             Bounds bounds = col.bounds;
 
 
@@ -187,20 +187,20 @@ public class ElevatorKG : BaseUnityPlugin
                 var RightTop = RightSide[0].GetComponent<Renderer>().bounds.center;
                 var RightBottom = RightSide[1].GetComponent<Renderer>().bounds.center;
 
-                var bounds2 = new[] {LeftTop, LeftBottom, RightTop, RightBottom};
+                var wheelCenters = new[] {LeftTop, LeftBottom, RightTop, RightBottom};
                 if (State == "up") {
-                    LeftSide[0].RotateAround(bounds2[0], axis, 1f);
-                    LeftSide[1].RotateAround(bounds2[1], axis, 1f);
-                    RightSide[0].RotateAround(bounds2[2], axis, -1f);
-                    RightSide[1].RotateAround(bounds2[3], axis, -1f);
+                    LeftSide[0].RotateAround(wheelCenters[0], axis, 1f);
+                    LeftSide[1].RotateAround(wheelCenters[1], axis, 1f);
+                    RightSide[0].RotateAround(wheelCenters[2], axis, -1f);
+                    RightSide[1].RotateAround(wheelCenters[3], axis, -1f);
 
                 }
                 else {
                     
-                    LeftSide[0].RotateAround(bounds2[0], axis, -1f);
-                    LeftSide[1].RotateAround(bounds2[1], axis, -1f);
-                    RightSide[0].RotateAround(bounds2[2], axis, 1f);
-                    RightSide[1].RotateAround(bounds2[3], axis, 1f);
+                    LeftSide[0].RotateAround(wheelCenters[0], axis, -1f);
+                    LeftSide[1].RotateAround(wheelCenters[1], axis, -1f);
+                    RightSide[0].RotateAround(wheelCenters[2], axis, 1f);
+                    RightSide[1].RotateAround(wheelCenters[3], axis, 1f);
                 }
                 
                 
@@ -212,12 +212,12 @@ public class ElevatorKG : BaseUnityPlugin
                 }
 
                 if (effectCount >= 30) {
-                    GameObject bigTransparentSmoke = ZNetScene.instance.GetPrefab("vfx_HitSparks");
-                    GameObject littleTransparentSmoke =ZNetScene.instance.GetPrefab("vfx_Smoked");
+                    GameObject sparksPrefab = ZNetScene.instance.GetPrefab("vfx_HitSparks");
+                    GameObject smokePrefab =ZNetScene.instance.GetPrefab("vfx_Smoked");
                     for (int i = 0; i < 4; i++) {
-                        Instantiate(bigTransparentSmoke, bounds2[i], Quaternion.identity);
-                        GameObject createdEx = Instantiate(littleTransparentSmoke, bounds2[i], Quaternion.identity);
-                        TimedDestruction component1 = createdEx.AddComponent<TimedDestruction>() as TimedDestruction;
+                        Instantiate(sparksPrefab, wheelCenters[i], Quaternion.identity);
+                        GameObject smoke = Instantiate(smokePrefab, wheelCenters[i], Quaternion.identity);
+                        TimedDestruction component1 = smoke.AddComponent<TimedDestruction>() as TimedDestruction;
                         component1.Trigger(2f);
                     }
 
@@ -242,8 +242,8 @@ public class ElevatorKG : BaseUnityPlugin
             
             Line1.SetPosition(0, new Vector3(o1.x, OriginalLineHeight + CurrentHeight* 1.44f , o1.z));
             Line2.SetPosition(0, new Vector3(o2.x, OriginalLineHeight + CurrentHeight* 1.44f , o2.z));
-            var thing = Platform.Find("collider");
-            var col = thing.GetComponent<BoxCollider>();
+            var collider = Platform.Find("collider");
+            var col = collider.GetComponent<BoxCollider>();
             Bounds bounds = col.bounds;
 
             bounds.Expand(Vector3.up * 0.6f);
@@ -346,7 +346,7 @@ public class ElevatorKG : BaseUnityPlugin
     
     
      [HarmonyPatch(typeof(ZNetScene), "Awake")]
-     public static class Znet_Patch {
+     public static class ZNetScene_Awake_Patch {
          static void Postfix(ZNetScene __instance) {
              
              if (__instance != null) {
@@ -376,13 +376,13 @@ public class ElevatorKG : BaseUnityPlugin
                  hammer.m_pieces.Add(Elevator);
                  
                  InitCraftingStations();
-                 Piece pieze = Elevator.GetComponent<Piece>();
-                 pieze.m_craftingStation = stations["piece_artisanstation"];
-                 pieze.m_resources = new Piece.Requirement[4];
-                 pieze.m_resources[0] = new() {m_amount = 2,m_resItem =  ObjectDB.instance.GetItemPrefab("Chain").GetComponent<ItemDrop>()};
-                 pieze.m_resources[1] = new() {m_amount = 10,m_resItem = ObjectDB.instance.GetItemPrefab("Iron").GetComponent<ItemDrop>()};
-                 pieze.m_resources[2] = new() {m_amount = 20,m_resItem = ObjectDB.instance.GetItemPrefab("IronNails").GetComponent<ItemDrop>()};
-                 pieze.m_resources[3] =new() {m_amount = 20,m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>()};
+                 Piece piece = Elevator.GetComponent<Piece>();
+                 piece.m_craftingStation = stations["piece_artisanstation"];
+                 piece.m_resources = new Piece.Requirement[4];
+                 piece.m_resources[0] = new() {m_amount = 2,m_resItem =  ObjectDB.instance.GetItemPrefab("Chain").GetComponent<ItemDrop>()};
+                 piece.m_resources[1] = new() {m_amount = 10,m_resItem = ObjectDB.instance.GetItemPrefab("Iron").GetComponent<ItemDrop>()};
+                 piece.m_resources[2] = new() {m_amount = 20,m_resItem = ObjectDB.instance.GetItemPrefab("IronNails").GetComponent<ItemDrop>()};
+                 piece.m_resources[3] =new() {m_amount = 20,m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>()};
 
 
              }
@@ -391,7 +391,7 @@ public class ElevatorKG : BaseUnityPlugin
      }
     
      [HarmonyPatch(typeof(ObjectDB), "Awake")]
-     public static class DB_Patch {
+     public static class ObjectDB_Awake_Patch {
          static void Postfix(ObjectDB __instance) {
 
              AddPrefab();
@@ -400,7 +400,7 @@ public class ElevatorKG : BaseUnityPlugin
      }
 
      [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
-     public static class DB_Patch2 {
+     public static class ObjectDB_CopyOtherDB_Patch {
          static void Postfix(ObjectDB __instance) {
 
              AddPrefab();
@@ -411,12 +411,12 @@ public class ElevatorKG : BaseUnityPlugin
     private void Awake() {
 
 
-        AssetBundle zolf = GetAssetBundle("elevatorkg");
-        Elevator = zolf.LoadAsset<GameObject>("Assets/Elevator/ElevatorKG.prefab");
+        AssetBundle bundle = GetAssetBundle("elevatorkg");
+        Elevator = bundle.LoadAsset<GameObject>("Assets/Elevator/ElevatorKG.prefab");
         
         InitElevatorPrefab();
 
-        harm.PatchAll(Assembly.GetExecutingAssembly());
+        harmony.PatchAll(Assembly.GetExecutingAssembly());
 
     }
     
