@@ -217,8 +217,7 @@ public class ElevatorKG : BaseUnityPlugin
                     for (int i = 0; i < 4; i++) {
                         Instantiate(sparksPrefab, wheelCenters[i], Quaternion.identity);
                         GameObject smoke = Instantiate(smokePrefab, wheelCenters[i], Quaternion.identity);
-                        TimedDestruction component1 = smoke.AddComponent<TimedDestruction>() as TimedDestruction;
-                        component1.Trigger(2f);
+                        smoke.AddComponent<TimedDestruction>().Trigger(2f);
                     }
 
                     effectCount = 0;
@@ -308,9 +307,8 @@ public class ElevatorKG : BaseUnityPlugin
         
         public bool Interact(Humanoid user, bool hold)
         {
-            GameObject thing = gameObject;
-            string name = thing.name;
-            ElevatorScript elev = thing.GetComponentInParent<ElevatorScript>();
+            string name = gameObject.name;
+            ElevatorScript elev = gameObject.GetComponentInParent<ElevatorScript>();
             if (name.Contains("Up")) {
                 elev.SetValue("up");
 
@@ -356,10 +354,8 @@ public class ElevatorKG : BaseUnityPlugin
                  __instance.m_namedPrefabs.Add(Elevator.name.GetStableHashCode(), Elevator);
                  
                  // Add pieces
-                 List<String> pieceNames = new List<string>();
 
-                 foreach (var VARIABLE in Resources.FindObjectsOfTypeAll(typeof(PieceTable))) {
-                     var pieceTable = (PieceTable)VARIABLE;
+                 foreach (PieceTable pieceTable in Resources.FindObjectsOfTypeAll(typeof(PieceTable))) {
                     String name = pieceTable.gameObject.name;
 
                     if (name.Contains("_HammerPieceTable")) {
